@@ -1,0 +1,9 @@
+using NetworkLib;
+
+namespace DllRtspClientMan
+{
+    /// <summary>
+    /// Callback raised when a session's connection closes.
+    /// </summary>
+    internal delegate void DeleOnDisConnected(BaseSession session);
+}
