@@ -103,9 +103,7 @@ namespace DllRtspClientMan
 
         public override void OnReceived(RecvPacket packet)
         {
-            // The whole buffer is decoded, so bytes past the received length can be added to the
-            // text.
-            string str = Encoding.ASCII.GetString(packet.Buffer);
+            string str = Encoding.ASCII.GetString(packet.Buffer, 0, packet.PacketLength);
             LogManager.OutputDebugString(4, this, "[INFO] RTSP Res From cam\r\n" + str);
             this.ParseResponse(str);
         }
