@@ -17,6 +17,7 @@ namespace DllRtspClientMan
     internal class RtspClientSession : BaseSession
     {
         private DeleOnEvent D_OnEvent;
+        private DeleOnDisConnected D_OnDisConnected;
         private RtspClientRequest rtspClientReq;
         private uint videoUID;
         private uint agentMID;
@@ -28,7 +29,7 @@ namespace DllRtspClientMan
         private Timer getParamTimer;
         private bool timerStart;
 
-        public RtspClientSession(DeleOnEvent _OnEvent, RequestObj ReqObj)
+        public RtspClientSession(DeleOnEvent _OnEvent, DeleOnDisConnected _OnDisConnected, RequestObj ReqObj)
         {
             MediaReq mediaReq = null;
             BaseComponent baseComponent = null;
@@ -46,6 +47,7 @@ namespace DllRtspClientMan
                 baseComponent = (BaseComponent)ReqObj.m_lstData[3];
             }
             this.D_OnEvent = _OnEvent;
+            this.D_OnDisConnected = _OnDisConnected;
             this.videoUID = mediaReq.m_nProfile;
             this.userId = baseComponent.NetInfo.m_strID;
             this.password = baseComponent.NetInfo.m_strPassword;
@@ -81,14 +83,16 @@ namespace DllRtspClientMan
 
         public override void OnDisConnected()
         {
-            if (this.getParamTimer == null)
-                return;
-            AutoResetEvent autoResetEvent = new AutoResetEvent(false);
-            // Waits up to 5 seconds for any callback already running, so none fires after the
-            // disconnect.
-            this.getParamTimer.Dispose(autoResetEvent);
-            autoResetEvent.WaitOne(5000, false);
-            autoResetEvent.Close();
+            if (this.getParamTimer != null)
+            {
+                AutoResetEvent autoResetEvent = new AutoResetEvent(false);
+                // Waits up to 5 seconds for any callback already running, so none fires after the
+                // disconnect.
+                this.getParamTimer.Dispose(autoResetEvent);
+                autoResetEvent.WaitOne(5000, false);
+                autoResetEvent.Close();
+            }
+            this.D_OnDisConnected(this);
         }
 
         public int Request()

@@ -50,7 +50,7 @@ namespace DllRtspClientMan
             BaseSession session = this.GetSession(baseComponent.NetInfo.GetAddress(ADDRESS_TYPE.AT_IP), 554, mediaReq.m_nProfile);
             if (session != null)
                 return;
-            BaseSession _session = new RtspClientSession(this.D_OnEvent, ReqObj);
+            BaseSession _session = new RtspClientSession(this.D_OnEvent, new DeleOnDisConnected(this.OnDisConnected), ReqObj);
             ((RtspClientSession)_session).Connect(baseComponent.NetInfo.GetAddress(ADDRESS_TYPE.AT_IP), 554, null);
             this.AddSession(_session);
         }
@@ -72,9 +72,8 @@ namespace DllRtspClientMan
 
         public void OnDisConnected(BaseSession session)
         {
-            // Removal is by media id, yet the value passed here is the profile (video UID), so it
-            // only matches when the two are equal.
-            this.DeleteSession(((RtspClientSession)session).nVideoUID);
+            // Removal is by media id, so the session's media id is passed.
+            this.DeleteSession(((RtspClientSession)session).nMediaID);
         }
 
         public void AddSession(BaseSession session)

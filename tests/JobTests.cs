@@ -98,4 +98,21 @@ namespace DllRtspClientMan.Tests
             Assert.NotNull(host.NextEvent(200));
         }
     }
+
+    public class DroppedConnectionJobTests
+    {
+        [Fact]
+        public void AfterTheCameraDropsTheConnectionTheSameProfileOpensAgain()
+        {
+            using Host host = new Host("127.0.0.7");
+            host.Open(51, 2);
+            Assert.NotNull(host.NextEvent());
+            host.Camera.Stop();
+            Assert.True(Host.WaitFor(() => host.Camera.OpenConnections == 0, 3000));
+            Thread.Sleep(500);
+            host.StartCamera();
+            host.Open(51, 2);
+            Assert.NotNull(host.NextEvent());
+        }
+    }
 }
