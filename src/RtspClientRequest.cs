@@ -121,13 +121,12 @@ namespace DllRtspClientMan
                         // Once a challenge is seen every later request carries an Authorization
                         // header.
                         this.bAuthorization = true;
-                        foreach (string str in strArray2)
-                        {
-                            if (str.IndexOf("realm") != -1)
-                                this.strRealm = str.Replace("realm=\"", "").Replace("\",", "").Replace("\"", "");
-                            else if (str.IndexOf("nonce") != -1)
-                                this.strNonce = str.Replace("nonce=\"", "").Replace("\",", "").Replace("\"", "");
-                        }
+                        // Realm and nonce are read from the whole line up to their closing quote, as
+                        // a realm often holds spaces and colons.
+                        if (s.IndexOf("realm=\"") != -1)
+                            this.strRealm = s.Substring(s.IndexOf("realm=\"") + 7).Split('"')[0];
+                        if (s.IndexOf("nonce=\"") != -1)
+                            this.strNonce = s.Substring(s.IndexOf("nonce=\"") + 7).Split('"')[0];
                     }
                     else if (strArray2[0] == "Session")
                     {

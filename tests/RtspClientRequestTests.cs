@@ -60,13 +60,13 @@ namespace DllRtspClientMan.Tests
         {
             RtspClientRequest req = NewRequest();
             Assert.DoesNotContain("Authorization", req.GenerateRtspString());
-            req.ParseResponse("RTSP/1.0 401 Unauthorized\r\nCSeq: 1\r\nWWW-Authenticate: Digest realm=\"cam\", nonce=\"abc123\"\r\n\r\n");
+            req.ParseResponse("RTSP/1.0 401 Unauthorized\r\nCSeq: 1\r\nWWW-Authenticate: Digest realm=\"IP Camera:1\", nonce=\"abc123\"\r\n\r\n");
             foreach (string strMethod in new[] { "OPTIONS", "DESCRIBE" })
             {
                 string strRequest = req.GenerateRtspString();
                 Assert.StartsWith(strMethod + " ", strRequest);
-                string strResponse = MD5Hex(MD5Hex("admin:cam:secret") + ":abc123:" + MD5Hex(strMethod + ":" + Url));
-                Assert.Contains("Authorization: Digest username=\"admin\", realm=\"cam\", nonce=\"abc123\", uri=\"" + Url + "\", response=\"" + strResponse + "\"\r\n", strRequest);
+                string strResponse = MD5Hex(MD5Hex("admin:IP Camera:1:secret") + ":abc123:" + MD5Hex(strMethod + ":" + Url));
+                Assert.Contains("Authorization: Digest username=\"admin\", realm=\"IP Camera:1\", nonce=\"abc123\", uri=\"" + Url + "\", response=\"" + strResponse + "\"\r\n", strRequest);
                 req.ParseResponse(Ok());
             }
         }
