@@ -62,10 +62,20 @@ namespace DllRtspClientMan
         {
             if (packet.RecvLength == 0)
                 return false;
-            // A read counts as complete when it ends in CRLFCRLF or in a bare CRLF. The second
-            // test covers the first as well, so any read ending in CRLF is taken as a full
-            // response.
-            if (packet.RecvLength >= 4 && packet.Buffer[packet.RecvLength - 4].Equals((byte)13) && packet.Buffer[packet.RecvLength - 3].Equals((byte)10) && packet.Buffer[packet.RecvLength - 2].Equals((byte)13) && packet.Buffer[packet.RecvLength - 1].Equals((byte)10) || packet.RecvLength >= 2 && packet.Buffer[packet.RecvLength - 2].Equals((byte)13) && packet.Buffer[packet.RecvLength - 1].Equals((byte)10))
+            // A read counts as complete once it holds the blank line that ends the headers and
+            // then as many body bytes as Content-Length gives, so a response that arrives in
+            // pieces is parsed only when whole.
+            string str = Encoding.ASCII.GetString(packet.Buffer, 0, packet.RecvLength);
+            int nHeaderEnd = str.IndexOf("\r\n\r\n");
+            if (nHeaderEnd == -1)
+                return false;
+            int nContentLength = 0;
+            foreach (string strLine in str.Substring(0, nHeaderEnd).Split("\r\n"))
+            {
+                if (strLine.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                    int.TryParse(strLine.Substring(15), out nContentLength);
+            }
+            if (packet.RecvLength >= nHeaderEnd + 4 + nContentLength)
             {
                 packet.PacketLength = packet.RecvLength;
                 return true;

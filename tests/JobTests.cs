@@ -10,10 +10,13 @@ namespace DllRtspClientMan.Tests
 {
     public class OpenJobTests
     {
-        [Fact]
-        public void OpenLogsInAndReportsTheMulticastGroupAndPortsToNsm()
+        [Theory]
+        [InlineData("127.0.0.2", false)]
+        [InlineData("127.0.0.8", true)]
+        public void OpenLogsInAndReportsTheMulticastGroupAndPortsToNsm(string address, bool splitReplies)
         {
-            using Host host = new Host("127.0.0.2");
+            using Host host = new Host(address);
+            host.Camera.SplitReplies = splitReplies;
             RequestObj req = host.Open(11, 3);
             EventObj evt = host.NextEvent();
             Assert.Equal(EVENT_TYPE.ET_MEDIA_OPENED, evt.m_nCommand);

@@ -36,6 +36,12 @@ namespace Camera
         private List<CameraRequest> m_lstRequest = new List<CameraRequest>();
         private int m_nConnections;
 
+        /// <summary>
+        /// When set, each reply goes out in separate writes, split after its first line and after
+        /// its headers, as a camera's TCP segments may arrive.
+        /// </summary>
+        public bool SplitReplies;
+
         public CameraServer(string address, string user, string password)
         {
             this.m_strAddress = address;
@@ -177,8 +183,14 @@ namespace Camera
                     }
                     else
                         strReply = this.Answer(request, headers, strCSeq, nSession);
-                    byte[] bytes = Encoding.ASCII.GetBytes(strReply);
-                    await stream.WriteAsync(bytes, 0, bytes.Length);
+                    int nLineEnd = strReply.IndexOf("\r\n") + 2, nHeaderEnd = strReply.IndexOf("\r\n\r\n") + 4;
+                    foreach (string strPiece in this.SplitReplies ? new[] { strReply.Substring(0, nLineEnd), strReply.Substring(nLineEnd, nHeaderEnd - nLineEnd), strReply.Substring(nHeaderEnd) } : new[] { strReply })
+                    {
+                        byte[] bytes = Encoding.ASCII.GetBytes(strPiece);
+                        await stream.WriteAsync(bytes, 0, bytes.Length);
+                        if (this.SplitReplies)
+                            await Task.Delay(100);
+                    }
                     if (request.Authorised && request.Method == "TEARDOWN")
                         break;
                 }
