@@ -97,9 +97,10 @@ namespace DllRtspClientMan
             {
                 AutoResetEvent autoResetEvent = new AutoResetEvent(false);
                 // Waits up to 5 seconds for any callback already running, so none fires after the
-                // disconnect.
-                this.getParamTimer.Dispose(autoResetEvent);
-                autoResetEvent.WaitOne(5000, false);
+                // disconnect. A timer that TearDown already disposed signals nothing, so it is not
+                // waited on.
+                if (this.getParamTimer.Dispose(autoResetEvent))
+                    autoResetEvent.WaitOne(5000, false);
                 autoResetEvent.Close();
             }
             this.D_OnDisConnected(this);
