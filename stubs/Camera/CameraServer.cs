@@ -183,8 +183,13 @@ namespace Camera
                     }
                     else
                         strReply = this.Answer(request, headers, strCSeq, nSession);
-                    int nLineEnd = strReply.IndexOf("\r\n") + 2, nHeaderEnd = strReply.IndexOf("\r\n\r\n") + 4;
-                    foreach (string strPiece in this.SplitReplies ? new[] { strReply.Substring(0, nLineEnd), strReply.Substring(nLineEnd, nHeaderEnd - nLineEnd), strReply.Substring(nHeaderEnd) } : new[] { strReply })
+                    string[] pieces = { strReply };
+                    if (this.SplitReplies)
+                    {
+                        int nLineEnd = strReply.IndexOf("\r\n") + 2, nHeaderEnd = strReply.IndexOf("\r\n\r\n") + 4;
+                        pieces = new[] { strReply.Substring(0, nLineEnd), strReply.Substring(nLineEnd, nHeaderEnd - nLineEnd), strReply.Substring(nHeaderEnd) };
+                    }
+                    foreach (string strPiece in pieces)
                     {
                         byte[] bytes = Encoding.ASCII.GetBytes(strPiece);
                         await stream.WriteAsync(bytes, 0, bytes.Length);
