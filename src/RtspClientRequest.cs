@@ -78,21 +78,16 @@ namespace DllRtspClientMan
         /// </summary>
         public void ParseResponse(string rtspRes)
         {
-            string[] strArray = rtspRes.Split("\r\n".ToCharArray());
-            foreach (string s in strArray)
+            string[] strLines = rtspRes.Split("\r\n".ToCharArray());
+            foreach (string s in strLines)
             {
-                if (!(s == ""))
+                if (s != "")
                 {
-                    string[] strArray2 = s.Split(new char[3]
-          {
-            ':',
-            ' ',
-            ';'
-          });
-                    if (strArray2[0] == "RTSP/1.0")
+                    string[] strFields = s.Split(new char[] { ':', ' ', ';' });
+                    if (strFields[0] == "RTSP/1.0")
                     {
                         uint code;
-                        if (strArray2.Length < 2 || !uint.TryParse(strArray2[1], out code))
+                        if (strFields.Length < 2 || !uint.TryParse(strFields[1], out code))
                             continue;
                         this.resCode = code;
                         // Only a 200 moves the state forward; any other code leaves the command
@@ -116,7 +111,7 @@ namespace DllRtspClientMan
                                 this.NextState();
                         }
                     }
-                    else if (strArray2[0] == "WWW-Authenticate")
+                    else if (strFields[0] == "WWW-Authenticate")
                     {
                         // Once a challenge is seen every later request carries an Authorization
                         // header.
@@ -128,13 +123,13 @@ namespace DllRtspClientMan
                         if (s.IndexOf("nonce=\"") != -1)
                             this.strNonce = s.Substring(s.IndexOf("nonce=\"") + 7).Split('"')[0];
                     }
-                    else if (strArray2[0] == "Session")
+                    else if (strFields[0] == "Session")
                     {
                         uint session;
                         // "Session: 12345678" splits into "Session", "", "12345678", so the id
                         // sits at index 2. A non-numeric or larger than 32-bit id is ignored and
                         // the session stays 0.
-                        if (strArray2.Length > 2 && uint.TryParse(strArray2[2], out session))
+                        if (strFields.Length > 2 && uint.TryParse(strFields[2], out session))
                             this.nSession = session;
                     }
                 }
@@ -151,73 +146,68 @@ namespace DllRtspClientMan
         /// </summary>
         public void SdpParse(string rtspRes)
         {
-            string[] strArray1 = rtspRes.Split(new char[2]
-      {
-        '\n',
-        '\r'
-      });
-            string strA = null;
-            int num = 0;
-            RtspChannel rtspChannel1 = null;
-            RtspChannel rtspChannel2 = null;
-            foreach (string str in strArray1)
+            string[] strLines = rtspRes.Split(new char[] { '\n', '\r' });
+            string strConnectionAddress = null;
+            int nLastMedia = 0;
+            RtspChannel videoChannel = null;
+            RtspChannel audioChannel = null;
+            foreach (string str in strLines)
             {
                 // This result is discarded; splitting on both CR and LF already leaves no CR in
                 // the line.
                 str.Replace("\r", "");
-                if (!(str == ""))
+                if (str != "")
                 {
-                    string[] strArray2 = str.Split(' ');
-                    if (strArray2[0].IndexOf("c=IN") != -1 && strArray2.Length > 2 && strArray2[1] == "IP4")
+                    string[] strFields = str.Split(' ');
+                    if (strFields[0].IndexOf("c=IN") != -1 && strFields.Length > 2 && strFields[1] == "IP4")
                     {
-                        string[] strArray3 = strArray2[2].Split('/');
-                        strA = strArray3[0];
+                        strConnectionAddress = strFields[2].Split('/')[0];
                     }
-                    else if (strArray2[0].IndexOf("m=video") != -1)
+                    else if (strFields[0].IndexOf("m=video") != -1)
                     {
                         ushort videoPort;
-                        if (strArray2.Length > 1 && ushort.TryParse(strArray2[1], out videoPort))
+                        if (strFields.Length > 1 && ushort.TryParse(strFields[1], out videoPort))
                         {
-                            rtspChannel1 = new RtspChannel();
-                            rtspChannel1.channelType = RTSP_CHANNEL_TYPE.RTSP_VIDEO;
-                            rtspChannel1.portNumber = videoPort;
-                            rtspChannel1.ipAddress = strA;
-                            num = 1;
+                            videoChannel = new RtspChannel();
+                            videoChannel.channelType = RTSP_CHANNEL_TYPE.RTSP_VIDEO;
+                            videoChannel.portNumber = videoPort;
+                            videoChannel.ipAddress = strConnectionAddress;
+                            nLastMedia = 1;
                         }
                     }
-                    else if (strArray2[0].IndexOf("m=audio") != -1)
+                    else if (strFields[0].IndexOf("m=audio") != -1)
                     {
                         ushort audioPort;
-                        if (strArray2.Length > 1 && ushort.TryParse(strArray2[1], out audioPort))
+                        if (strFields.Length > 1 && ushort.TryParse(strFields[1], out audioPort))
                         {
-                            rtspChannel2 = new RtspChannel();
-                            rtspChannel2.channelType = RTSP_CHANNEL_TYPE.RTSP_AUDIO;
-                            rtspChannel2.portNumber = audioPort;
-                            rtspChannel2.ipAddress = strA;
-                            num = 2;
+                            audioChannel = new RtspChannel();
+                            audioChannel.channelType = RTSP_CHANNEL_TYPE.RTSP_AUDIO;
+                            audioChannel.portNumber = audioPort;
+                            audioChannel.ipAddress = strConnectionAddress;
+                            nLastMedia = 2;
                         }
                     }
-                    else if (strArray2[0].IndexOf("a=control:") != -1)
+                    else if (strFields[0].IndexOf("a=control:") != -1)
                     {
-                        if (num == 1)
+                        if (nLastMedia == 1)
                         {
-                            rtspChannel1.uri = strArray2[0].Replace("a=control:", "");
-                            num = 0;
+                            videoChannel.uri = strFields[0].Replace("a=control:", "");
+                            nLastMedia = 0;
                         }
-                        else if (num == 2)
+                        else if (nLastMedia == 2)
                         {
-                            rtspChannel2.uri = strArray2[0].Replace("a=control:", "");
-                            num = 0;
+                            audioChannel.uri = strFields[0].Replace("a=control:", "");
+                            nLastMedia = 0;
                         }
                     }
                 }
             }
             // Video is always added before audio, so index 0 is video when both exist. Only the
             // last video and last audio line are kept, and the list is appended to on each call.
-            if (rtspChannel1 != null)
-                this.channelList.Add(rtspChannel1);
-            if (rtspChannel2 != null)
-                this.channelList.Add(rtspChannel2);
+            if (videoChannel != null)
+                this.channelList.Add(videoChannel);
+            if (audioChannel != null)
+                this.channelList.Add(audioChannel);
         }
 
         /// <summary>
@@ -284,9 +274,9 @@ namespace DllRtspClientMan
             if (this.bAuthorization)
                 str1 = str1 + "Authorization: Digest username=\"" + this.strUserName + "\", realm=\"" + this.strRealm + "\", nonce=\"" + this.strNonce + "\", uri=\"" + this.strUrl + "\", response=\"" + this.GenerateMD5Auth() + "\"\r\n";
             string str2 = str1 + "User-Agent: " + this.strUserAgent + "\r\n";
-            int num = (int)this.channelList[(int)this.setupedChannelIndex].portNumber;
+            int nPort = (int)this.channelList[(int)this.setupedChannelIndex].portNumber;
             // A port of 5000 asks for "client_port=5000-5001", the RTP port and the one above it.
-            string strRtspString1 = str2 + "Transport: RTP/AVP;multicast;client_port=" + Convert.ToString(num) + "-" + Convert.ToString(num + 1) + "\r\n";
+            string strRtspString1 = str2 + "Transport: RTP/AVP;multicast;client_port=" + Convert.ToString(nPort) + "-" + Convert.ToString(nPort + 1) + "\r\n";
             if (this.nSession != 0U)
                 strRtspString1 = strRtspString1 + "Session:" + Convert.ToString(this.nSession) + ";timeout=60\r\n";
             return strRtspString1 + "\r\n";
@@ -336,11 +326,11 @@ namespace DllRtspClientMan
         {
             StringBuilder stringBuilder = new StringBuilder();
             byte[] bytes = Encoding.ASCII.GetBytes(str);
-            MD5CryptoServiceProvider cryptoServiceProvider1 = new MD5CryptoServiceProvider();
-            byte[] hash = cryptoServiceProvider1.ComputeHash(bytes);
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+            byte[] hash = md5.ComputeHash(bytes);
             for (int index = 0; index < hash.Length; ++index)
                 stringBuilder.Append(hash[index].ToString("X2"));
-            cryptoServiceProvider1.Dispose();
+            md5.Dispose();
             // Lowercase hex, 32 characters for the 16-byte hash.
             return stringBuilder.ToString().ToLower();
         }
