@@ -102,7 +102,7 @@ namespace DllRtspClientMan
                                 // SETUP is repeated once per channel; the state moves to PLAY only
                                 // after the last channel. With no channels the index check also
                                 // advances at once.
-                                if ((int)this.setupedChannelIndex >= this.channelList.Count - 1)
+                                if (this.setupedChannelIndex >= this.channelList.Count - 1)
                                     this.NextState();
                                 else
                                     ++this.setupedChannelIndex;
@@ -245,7 +245,7 @@ namespace DllRtspClientMan
 
         public string GetOptionsString()
         {
-            string strRtspString = "" + "" + Convert.ToString((object)this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
+            string strRtspString = Convert.ToString(this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
             string str = strRtspString + "CSeq: " + Convert.ToString(this.nSeq) + "\r\n";
             if (this.bAuthorization)
                 str = str + "Authorization: Digest username=\"" + this.strUserName + "\", realm=\"" + this.strRealm + "\", nonce=\"" + this.strNonce + "\", uri=\"" + this.strUrl + "\", response=\"" + this.GenerateMD5Auth() + "\"\r\n";
@@ -255,7 +255,7 @@ namespace DllRtspClientMan
 
         public string GetDescribeString()
         {
-            string strRtspString = "" + "" + Convert.ToString((object)this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
+            string strRtspString = Convert.ToString(this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
             string str1 = strRtspString + "CSeq: " + Convert.ToString(this.nSeq) + "\r\n";
             if (this.bAuthorization)
                 str1 = str1 + "Authorization: Digest username=\"" + this.strUserName + "\", realm=\"" + this.strRealm + "\", nonce=\"" + this.strNonce + "\", uri=\"" + this.strUrl + "\", response=\"" + this.GenerateMD5Auth() + "\"\r\n";
@@ -267,14 +267,14 @@ namespace DllRtspClientMan
         public string GetSetupString()
         {
             // Returns an empty request once every channel has been set up.
-            if ((int)this.setupedChannelIndex >= this.channelList.Count)
+            if (this.setupedChannelIndex >= this.channelList.Count)
                 return "";
-            string strRtspString = "" + "" + Convert.ToString((object)this.command) + " " + this.channelList[(int)this.setupedChannelIndex].uri + " RTSP/1.0\r\n";
+            string strRtspString = Convert.ToString(this.command) + " " + this.channelList[this.setupedChannelIndex].uri + " RTSP/1.0\r\n";
             string str1 = strRtspString + "CSeq: " + Convert.ToString(this.nSeq) + "\r\n";
             if (this.bAuthorization)
                 str1 = str1 + "Authorization: Digest username=\"" + this.strUserName + "\", realm=\"" + this.strRealm + "\", nonce=\"" + this.strNonce + "\", uri=\"" + this.strUrl + "\", response=\"" + this.GenerateMD5Auth() + "\"\r\n";
             string str2 = str1 + "User-Agent: " + this.strUserAgent + "\r\n";
-            int nPort = (int)this.channelList[(int)this.setupedChannelIndex].portNumber;
+            int nPort = this.channelList[this.setupedChannelIndex].portNumber;
             // A port of 5000 asks for "client_port=5000-5001", the RTP port and the one above it.
             string strRtspString1 = str2 + "Transport: RTP/AVP;multicast;client_port=" + Convert.ToString(nPort) + "-" + Convert.ToString(nPort + 1) + "\r\n";
             if (this.nSession != 0U)
@@ -284,7 +284,7 @@ namespace DllRtspClientMan
 
         public string GetPlayString()
         {
-            string strRtspString = "" + "" + Convert.ToString((object)this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
+            string strRtspString = Convert.ToString(this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
             string str1 = strRtspString + "CSeq: " + Convert.ToString(this.nSeq) + "\r\n";
             if (this.bAuthorization)
                 str1 = str1 + "Authorization: Digest username=\"" + this.strUserName + "\", realm=\"" + this.strRealm + "\", nonce=\"" + this.strNonce + "\", uri=\"" + this.strUrl + "\", response=\"" + this.GenerateMD5Auth() + "\"\r\n";
@@ -297,7 +297,7 @@ namespace DllRtspClientMan
 
         public string GetParameterString()
         {
-            string strRtspString = "" + "" + Convert.ToString((object)this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
+            string strRtspString = Convert.ToString(this.command) + " " + this.strUrl + " RTSP/1.0\r\n";
             string str1 = strRtspString + "CSeq: " + Convert.ToString(this.nSeq) + "\r\n";
             if (this.bAuthorization)
                 str1 = str1 + "Authorization: Digest username=\"" + this.strUserName + "\", realm=\"" + this.strRealm + "\", nonce=\"" + this.strNonce + "\", uri=\"" + this.strUrl + "\", response=\"" + this.GenerateMD5Auth() + "\"\r\n";
