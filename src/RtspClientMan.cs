@@ -79,10 +79,7 @@ namespace DllRtspClientMan
         {
             // Only media-opened events are passed on; all other events are dropped.
             if (EvtObj.m_nCommand == EVENT_TYPE.ET_MEDIA_OPENED)
-                this.OnEventEx(EvtObj, new List<MAN_TYPE>()
-        {
-          MAN_TYPE.MT_NSM
-        });
+                this.OnEventEx(EvtObj, new List<MAN_TYPE>() { MAN_TYPE.MT_NSM });
             return 0;
         }
 
